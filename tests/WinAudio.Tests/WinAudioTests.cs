@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Text;
+using System.Text.Json;
 using NAudio.Wave;
 using Xunit;
 
@@ -42,7 +44,7 @@ public class WinAudioTests : IDisposable {
         using (var app = new App(_endpoints, "--meter", "t")) {
             SpinWait.SpinUntil(() => app.Stdout.Count(b => b == '\n') >= 3, TimeSpan.FromSeconds(20));
             Assert.Equal(0, app.Exit());
-            var first = System.Text.Json.JsonDocument.Parse(System.Text.Encoding.UTF8.GetString(app.Stdout).Split('\n')[0]);
+            var first = JsonDocument.Parse(Encoding.UTF8.GetString(app.Stdout).Split('\n')[0]);
             Assert.InRange(first.RootElement.GetProperty("peak").GetSingle(), 0.45f, 0.55f);
         }
         using var unknown = new App(_endpoints, "--meter", "nope");
