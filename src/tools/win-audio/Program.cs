@@ -439,9 +439,11 @@ internal sealed class LoopbackStream : IMMNotificationClient {
     private void Reopen() {
         _reopen = false;
         var target = _onFallback ? null : _chosen;
+        var before = _capture;
         var (bound, err) = OpenTarget(target);
 
-        if (_capture == null || (err != null && bound == "default")) {
+        // Nothing new opened: neither the target nor its fallback.
+        if (_capture == null || _capture == before) {
             if (!_outageReported) {
                 Events.Write(new { type = "reopen_failed", hr = err is { } ? Events.Hr(err) : null, reason = err?.GetType().Name });
                 _outageReported = true;
