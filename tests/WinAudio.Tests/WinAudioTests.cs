@@ -109,7 +109,6 @@ public class WinAudioTests : IDisposable {
         _endpoints.Write("idle", null, ("idle", "Active", null), ("p", "Active", _tone));
         app.Event("reopened", ("reason", "restored"), ("device", "chosen"));
         // Lost with the default gone too: the failure is told, and retried until the default is back.
-        Thread.Sleep(1_000);
         _endpoints.Write("idle", null, ("idle", "Unplugged", null), ("p", "Unplugged", _tone));
         app.Event("reopen_failed");
         _endpoints.Write("t", null, ("idle", "Unplugged", null), ("p", "Unplugged", _tone), ("t", "Active", _tone));

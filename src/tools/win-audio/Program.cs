@@ -443,7 +443,7 @@ internal sealed class LoopbackStream : IMMNotificationClient {
         var (bound, err) = OpenTarget(target);
 
         // Nothing new opened: neither the target nor its fallback.
-        if (_capture == null || _capture == before) {
+        if (_capture == before) {
             if (!_outageReported) {
                 Events.Write(new { type = "reopen_failed", hr = err is { } ? Events.Hr(err) : null, reason = err?.GetType().Name });
                 _outageReported = true;
