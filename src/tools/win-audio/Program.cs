@@ -256,11 +256,7 @@ internal sealed class LoopbackStream : IMMNotificationClient {
     /// "open_failed") together with the error that caused any fallback.
     /// </summary>
     private (string bound, Exception? error) OpenTarget(string? chosen) {
-        if (chosen == null) {
-            var def = OpenDevice(null);
-            if (def == null) return ("default", null);
-            return ("default", def);
-        }
+        if (chosen == null) return ("default", OpenDevice(null));
         var err = OpenDevice(chosen);
         if (err == null) return ("chosen", null);
 
