@@ -144,7 +144,7 @@ internal static class Devices {
                 peak = 0f;
             }
             try {
-                stdout.WriteLine(JsonSerializer.Serialize(new { peak = peak }));
+                stdout.WriteLine(JsonSerializer.Serialize(new { peak }));
                 stdout.Flush();
             } catch {
                 break;
@@ -518,11 +518,10 @@ internal sealed class LinearResampler {
 
         var output = new List<float>((int)(frames / _ratio) * 2 + 4);
         while (true) {
-            double p = _pos;
-            int i = (int)Math.Floor(p);
+            int i = (int)Math.Floor(_pos);
             int next = i + 1;
             if (next >= frames) break;
-            double frac = p - i;
+            double frac = _pos - i;
 
             float al = i < 0 ? _prevL : stereo[i * 2];
             float ar = i < 0 ? _prevR : stereo[i * 2 + 1];
