@@ -130,7 +130,7 @@ public class WinAudioTests : IDisposable {
     [InlineData("absent", "missing")]
     [InlineData("broken", "open_failed")]
     public void APickThatWillNotOpenStartsOnTheDefault(string pick, string device) {
-        System.IO.File.WriteAllText(Path.Combine(_endpoints.Dir, "broken.wav"), "not a wav");
+        File.WriteAllText(Path.Combine(_endpoints.Dir, "broken.wav"), "not a wav");
         _endpoints.Write("t", null, ("t", "Active", _tone), ("broken", "Active", "broken.wav"));
         using var app = new App(_endpoints, "--device", pick);
         app.Event("started", ("device", device), ("rate", "44100"));
